@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using CYRAREL;
+using Xunit;
+
+// Runs under stubs/hmd/run, which stands in for the headset.
+[Collection("HID")]
+public class HidTests
+{
+    static HID_FUNCTIONS Found()
+    {
+        var hid = new HID_FUNCTIONS();
+        hid.FindTheHids();
+        return hid;
+    }
+
+    static byte[] FeatureReport(HID_FUNCTIONS hid)
+    {
+        var report = new byte[HID_FUNCTIONS.GETFEATURE_MAXSIZE];
+        report[hid.ELLALIX_REPORTID_INDEX] = hid.ELLALIX_FEATURE_REPORT_ID;
+        return report;
+    }
+
+    [Fact]
+    public void FindTheHids_finds_the_headset()
+    {
+        Assert.Equal(64, Found().ELLALIX_INPUT_MAXSIZE);
+    }
+
+    [Fact]
+    public void getserialnum_reads_the_customer_serial()
+    {
+        string serial = null;
+        byte[] bytes = new HID_FUNCTIONS().getserialnum(ref serial);
+        Assert.Equal(Environment.GetEnvironmentVariable("HMD_SERIAL"), serial);
+        Assert.Equal(HID_FUNCTIONS.ELLALIX_SERIAL_MAXSIZE, bytes.Length);
+    }
+
+    [Fact]
+    public void getpcba_sn_reads_the_PCBA_serial()
+    {
+        string serial = null;
+        new HID_FUNCTIONS().getpcba_sn(ref serial);
+        Assert.Equal(Environment.GetEnvironmentVariable("HMD_PCBA_SN"), serial);
+    }
+
+    [Fact]
+    public void A_feature_command_comes_back_from_its_report()
+    {
+        var hid = Found();
+        byte[] command = FeatureReport(hid);
+        command[hid.ELLALIX_COMMAND_INDEX] = (byte)HID_FUNCTIONS.ELLALIX_CMDS.ELLALIX_FEATURE_FW_VER;
+        byte[] answer = FeatureReport(hid);
+
+        Assert.True(hid.RequestToSendFeatureReportSTM(command));
+        Assert.True(hid.RequestToGetFeatureReportSTM(ref answer));
+        // HidSharp on Linux lays a feature read out one byte further on than the report was set.
+        Assert.Equal(command[..^1], answer[1..]);
+    }
+
+    [Fact]
+    public void Input_reports_carry_their_ID_and_a_moving_counter()
+    {
+        var hid = Found();
+        var first = new byte[hid.ELLALIX_INPUT_MAXSIZE];
+
+        Assert.True(hid.RequestToGetInputReportSTM(ref first));
+        byte[] second = hid.RequestToGetInputReportSTM(2);
+
+        Assert.Equal(0x01, first[0]);
+        Assert.Equal(0x01, second[0]);
+        Assert.NotEqual(BitConverter.ToUInt16(first, 1), BitConverter.ToUInt16(second, 1));
+    }
+
+    [Fact]
+    public void An_output_report_reaches_the_headset()
+    {
+        var hid = Found();
+        byte[] report = { HID_FUNCTIONS.ELLALIX_OUTPUT_REPORT, 0x12, 0x34, (byte)Environment.TickCount };
+
+        Assert.True(hid.RequestToSendOutReportSTM(report));
+        Assert.Contains(Convert.ToHexStringLower(report), File.ReadAllLines(Environment.GetEnvironmentVariable("HMD_OUT_LOG")));
+    }
+
+    [Fact]
+    public void Feature_reports_fail_before_the_headset_is_found()
+    {
+        var hid = new HID_FUNCTIONS();
+        byte[] report = FeatureReport(hid);
+
+        Assert.False(hid.RequestToSendFeatureReportSTM(report));
+        Assert.False(hid.RequestToGetFeatureReportSTM(ref report));
+    }
+}
