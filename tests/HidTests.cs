@@ -91,4 +91,20 @@ public class HidTests
         Assert.False(hid.RequestToSendFeatureReportSTM(report));
         Assert.False(hid.RequestToGetFeatureReportSTM(ref report));
     }
+
+    [Fact]
+    public void getdevicebyPID_VID_tells_whether_a_USB_device_is_plugged()
+    {
+        var hid = new HID_FUNCTIONS();
+        Assert.True(hid.getdevicebyPID_VID(0x0408, 0xB0D6));
+        Assert.False(hid.getdevicebyPID_VID(0x03F0, 0x0C6A));
+    }
+
+    [Fact]
+    public void getdeviceSNbyPID_VID_gives_the_USB_serial()
+    {
+        var hid = new HID_FUNCTIONS();
+        Assert.Equal(Environment.GetEnvironmentVariable("HMD_USB_SERIAL"), hid.getdeviceSNbyPID_VID(0x0408, 0xB0D6));
+        Assert.Equal("", hid.getdeviceSNbyPID_VID(0x03F0, 0x0C6A));
+    }
 }
