@@ -258,6 +258,7 @@ namespace CYRAREL
         public HID_FUNCTIONS() {
             starttime = DateTime.Now;
             stmdatas = new List<stmdata_struct>();
+            _stmVPID = getIDsFromFile("VPID.csv");
         }
 
         /// <summary>
@@ -326,6 +327,13 @@ namespace CYRAREL
             do{
                 // Each pass replaces stmdevice, so a device found on an earlier call is searched
                 // again and reopened.
+                if (_stmVPID != null)
+                    foreach (HID_VPID vpid in _stmVPID) {
+                        FindSTMHid(vpid.vid, vpid.pid, vpid.usagepage, vpid.usage);
+                        if (stmdevice != null)
+                            break;
+                    }
+                else
                 for (int i = 0; i < _stmUSBInfo.GetLength(0); i++) {
                     FindSTMHid(_stmUSBInfo[i, 0], _stmUSBInfo[i, 1], _stmUSBInfo[i, 2], _stmUSBInfo[i, 3]);
                     if (stmdevice != null ) 

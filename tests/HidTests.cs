@@ -1,12 +1,15 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using CYRAREL;
 using Xunit;
 
 // Runs under stubs/hmd/run, which stands in for the headset.
 [Collection("HID")]
-public class HidTests
+public class HidTests : IDisposable
 {
+    public void Dispose() => File.Delete("VPID.csv");
+
     static HID_FUNCTIONS Found()
     {
         var hid = new HID_FUNCTIONS();
@@ -106,5 +109,33 @@ public class HidTests
         var hid = new HID_FUNCTIONS();
         Assert.Equal(Environment.GetEnvironmentVariable("HMD_USB_SERIAL"), hid.getdeviceSNbyPID_VID(0x0408, 0xB0D6));
         Assert.Equal("", hid.getdeviceSNbyPID_VID(0x03F0, 0x0C6A));
+    }
+
+    [Fact]
+    public void The_ID_file_leads_to_the_headset()
+    {
+        File.WriteAllText("VPID.csv", "#VID,PID,UsagePage,Usage,Maker\n408,B0D6,FF05,7,HMD\n");
+        string serial = null;
+        new HID_FUNCTIONS().getserialnum(ref serial);
+        Assert.Equal(Environment.GetEnvironmentVariable("HMD_SERIAL"), serial);
+    }
+
+    [Fact]
+    public void The_ID_file_replaces_the_table()
+    {
+        File.WriteAllText("VPID.csv", "#VID,PID,UsagePage,Usage,Maker\n3F0,C6A,FF03,5,HMD\n");
+        TextWriter console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            var hid = new HID_FUNCTIONS();
+            Assert.False(Task.Run(() => hid.FindTheHids()).Wait(3500));
+            Assert.Contains("HMD is not found, please check USB connection", output.ToString());
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
     }
 }
