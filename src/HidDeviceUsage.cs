@@ -11,8 +11,11 @@ namespace CYRAREL
     {
         extension(HidDevice dev)
         {
-            public int UsagePage => (int)(dev.GetReportDescriptor().DeviceItems[0].Usages.GetAllValues().First() >> 16);
-            public int Usage => (int)(dev.GetReportDescriptor().DeviceItems[0].Usages.GetAllValues().First() & 0xFFFF);
+            public int UsagePage => (int)(TopLevelUsage(dev) >> 16);
+            public int Usage => (int)(TopLevelUsage(dev) & 0xFFFF);
         }
+
+        private static uint TopLevelUsage(HidDevice dev) =>
+            dev.GetReportDescriptor().DeviceItems[0].Usages.GetAllValues().First();
     }
 }
