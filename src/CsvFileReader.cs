@@ -22,20 +22,19 @@ namespace CYRAREL
         public bool ReadRow(CsvRow row)
         {
             row.LineText = ReadLine();
-            // An empty line is treated the same as end of file, so reading stops at the first
-            // blank line even when more data follows.
-            if (String.IsNullOrEmpty(row.LineText))
+            // Only the end of file ends reading; a blank line is a row with one empty field.
+            if (row.LineText == null)
                 return false;
 
             int pos = 0;
             int rows = 0;
 
-            while (pos < row.LineText.Length)
+            while (pos <= row.LineText.Length)
             {
                 string value;
 
                 // Special handling for quoted field
-                if (row.LineText[pos] == '"')
+                if (pos < row.LineText.Length && row.LineText[pos] == '"')
                 {
                     // Skip initial quote
                     pos++;
@@ -88,10 +87,10 @@ namespace CYRAREL
                 // Eat up to and including next comma
                 while (pos < row.LineText.Length && row.LineText[pos] != ',')
                     pos++;
-                // A trailing comma leaves pos at the end, so a final empty field is not added;
-                // "a," gives one column, not two.
-                if (pos < row.LineText.Length)
-                    pos++;
+                // A trailing comma is followed by a final empty field; "a," gives two columns.
+                if (pos == row.LineText.Length)
+                    break;
+                pos++;
             }
             // Delete any unused items
             while (row.Count > rows)

@@ -10,7 +10,7 @@ public class CsvTests : IDisposable
     public void Dispose() => File.Delete(file);
 
     [Fact]
-    public void ReadRow_reads_fields_reuses_the_row_and_stops_at_a_blank_line()
+    public void ReadRow_reads_fields_reuses_the_row_and_reads_on_past_a_blank_line()
     {
         File.WriteAllText(file, "\"a,\"\"b\"\"\",c,d\nx,y\n\nafter\n");
         using var reader = new CsvFileReader(file);
@@ -20,6 +20,10 @@ public class CsvTests : IDisposable
         Assert.Equal(new[] { "a,\"b\"", "c", "d" }, row);
         Assert.True(reader.ReadRow(row));
         Assert.Equal(new[] { "x", "y" }, row);
+        Assert.True(reader.ReadRow(row));
+        Assert.Equal(new[] { "" }, row);
+        Assert.True(reader.ReadRow(row));
+        Assert.Equal(new[] { "after" }, row);
         Assert.False(reader.ReadRow(row));
     }
 
@@ -38,7 +42,7 @@ public class CsvTests : IDisposable
     public void Rows_appended_and_read_back_keep_their_values()
     {
         var first = new CsvRow { "#VID", "PID" };
-        var second = new CsvRow { "408", "B0D6", "x,\"y\"" };
+        var second = new CsvRow { "408", "B0D6", "x,\"y\"", "" };
         using (var writer = new CsvFileWriter(file))
             writer.WriteRow(first);
         using (var writer = new CsvFileWriter(file, true))
