@@ -288,7 +288,11 @@ namespace CYRAREL
                 // test only stmdevice can still reach a null stream.
                 stmdevice = FindTheHid(vid, pid, usagepage, usage);
                 if (stmdevice != null)
+                {
+                    // The stream this replaces is closed first, so repeated searches hold one handle.
+                    stmstream?.Dispose();
                     stmdevice.TryOpen(out stmstream);
+                }
             }
 
         }
@@ -366,30 +370,26 @@ namespace CYRAREL
             using (CsvFileReader reader = new CsvFileReader(filename))
             {
                 CsvRow row = new CsvRow();
-                // ReadRow stops at a blank line without consuming beyond it, but Peek still sees
-                // data, so a blank line mid-file leaves row with its previous contents and adds it
-                // again.
                 while (reader.Peek() > -1)
                 {
                     reader.ReadRow(row);
 
                     HID_VPID vpid = new HID_VPID();
-                    // Lines starting with the #VID header are skipped; columns are hex except
-                    // maker and the true/false protocol flag.
-                    if (row[0].ToString() != "#VID")
+                    // Blank lines and lines starting with the #VID header are skipped; columns are
+                    // hex except maker and the true/false protocol flag.
+                    if (row[0].ToString() != "#VID" && row[0] != "")
                     {
                         vpid.vid = Convert.ToInt32(row[0], 16);
                         vpid.pid = Convert.ToInt32(row[1], 16);
 
-                        // Exactly four columns reach row[4] and throw; seven or more columns leave
-                        // usage fields at -1.
+                        // Four columns leave the maker "N/A"; seven or more leave usage fields at -1.
                         if (row.Count > 3)
                         {
                             if (row.Count < 6)
                             {
                                 vpid.usagepage = Convert.ToInt32(row[2], 16);
                                 vpid.usage = Convert.ToInt32(row[3], 16);    
-                                vpid.maker = row[4].ToString();
+                                vpid.maker = row.Count > 4 ? row[4].ToString() : "N/A";
                             } else if (row.Count < 7)
                             {
                                 vpid.usagepage = Convert.ToInt32(row[2], 16);
@@ -427,9 +427,8 @@ namespace CYRAREL
                 // May block indefinitely here until the headset appears.
                 FindTheHids();
 
-                // The return value is ignored, so a failed read yields the zeroed buffer and hence
-                // "none".
-                RequestToGetFeatureReportSTM(ref bytesToread);
+                // A failed read returns null, as an exception does, leaving serialnum as it was.
+                if (!RequestToGetFeatureReportSTM(ref bytesToread)) return null;
                 Array.Copy(bytesToread, ELLALIX_COMMAND_INDEX, getserialnum, 0, ELLALIX_SERIAL_MAXSIZE);
 
                 // Encoding.Default is the machine's ANSI code page, so non-ASCII serial bytes
@@ -461,7 +460,7 @@ namespace CYRAREL
 
                 FindTheHids();
 
-                RequestToGetFeatureReportSTM(ref bytesToread);
+                if (!RequestToGetFeatureReportSTM(ref bytesToread)) return null;
                 Array.Copy(bytesToread, ELLALIX_COMMAND_INDEX, getserialnum, 0, ELLALIX_DUT_SERIAL_MAXSIZE);
 
                 serialnum = Encoding.Default.GetString(getserialnum);
@@ -619,19 +618,16 @@ namespace CYRAREL
             }
         }
         /// <summary>
-        /// At least two reads are tried; on failure the all-zero buffer is returned, so callers
-        /// cannot tell failure from a zero report.
+        /// At least two reads are tried; null when all of them fail.
         /// </summary>
         public byte[] RequestToGetInputReportSTM(int pretry)
         {
             int z;
-            // Sized from stmdevice before FindTheHids runs, so calling this with no device yet
-            // found throws.
-            byte[] _byteToRead = new byte[stmdevice.MaxInputReportLength];
 
             if (pretry < 2) pretry = 2;
 
             FindTheHids();
+            byte[] _byteToRead = new byte[stmdevice.MaxInputReportLength];
             Thread.Sleep(100);
 
             for (z = 0; z < pretry; z++)
@@ -647,7 +643,7 @@ namespace CYRAREL
                     Console.WriteLine("  Wait STM Hid report...");
                 }//try()
             }//for()
-            return _byteToRead;
+            return null;
         }
         public bool RequestToSendOutReportSTM(byte[] bytesToSend)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using CYRAREL;
 using Xunit;
@@ -24,10 +25,19 @@ public class HidTests : IDisposable
         return report;
     }
 
+    static int OpenHidraws() =>
+        Directory.GetFiles("/proc/self/fd").Count(fd => new FileInfo(fd).LinkTarget?.EndsWith("/hidraw0") == true);
+
     [Fact]
-    public void FindTheHids_finds_the_headset()
+    public void FindTheHids_finds_the_headset_and_closes_the_stream_it_replaces()
     {
-        Assert.Equal(64, Found().ELLALIX_INPUT_MAXSIZE);
+        var hid = Found();
+        int open = OpenHidraws();
+        hid.FindTheHids();
+        hid.FindTheHids();
+
+        Assert.Equal(64, hid.ELLALIX_INPUT_MAXSIZE);
+        Assert.Equal(open, OpenHidraws());
     }
 
     [Fact]
@@ -73,6 +83,7 @@ public class HidTests : IDisposable
         Assert.Equal(0x01, first[0]);
         Assert.Equal(0x01, second[0]);
         Assert.NotEqual(BitConverter.ToUInt16(first, 1), BitConverter.ToUInt16(second, 1));
+        Assert.Equal(0x01, new HID_FUNCTIONS().RequestToGetInputReportSTM(2)[0]);
     }
 
     [Fact]
@@ -114,7 +125,7 @@ public class HidTests : IDisposable
     [Fact]
     public void The_ID_file_leads_to_the_headset()
     {
-        File.WriteAllText("VPID.csv", "#VID,PID,UsagePage,Usage,Maker\n408,B0D6,FF05,7,HMD\n");
+        File.WriteAllText("VPID.csv", "#VID,PID,UsagePage,Usage,Maker\n\n408,B0D6,FF05,7\n");
         string serial = null;
         new HID_FUNCTIONS().getserialnum(ref serial);
         Assert.Equal(Environment.GetEnvironmentVariable("HMD_SERIAL"), serial);
