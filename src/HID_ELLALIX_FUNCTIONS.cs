@@ -483,9 +483,9 @@ namespace CYRAREL
         /// </summary>
         public bool getdevicebyPID_VID(int vid, int pid)
         {
-            ManagementObjectSearcher mngmntObjSearcher =
+            using ManagementObjectSearcher mngmntObjSearcher =
                   new ManagementObjectSearcher("SELECT * FROM Win32_USBControllerDevice");
-            ManagementObjectCollection collection = mngmntObjSearcher.Get();
+            using ManagementObjectCollection collection = mngmntObjSearcher.Get();
             if (collection != null)
             {
                 foreach (var usbCtrlDev in collection)
@@ -517,9 +517,9 @@ namespace CYRAREL
         public string getdeviceSNbyPID_VID(int vid, int pid)
         {
             string serialnum = "";
-            ManagementObjectSearcher mngmntObjSearcher =
+            using ManagementObjectSearcher mngmntObjSearcher =
                   new ManagementObjectSearcher("SELECT * FROM Win32_USBHub");
-            ManagementObjectCollection collection = mngmntObjSearcher.Get();
+            using ManagementObjectCollection collection = mngmntObjSearcher.Get();
             if (collection != null)
             {
                 foreach (var usbDev in collection)

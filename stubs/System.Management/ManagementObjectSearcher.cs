@@ -10,11 +10,12 @@ namespace System.Management
     {
     }
 
-    internal class ManagementObjectCollection : List<ManagementObject>
+    internal class ManagementObjectCollection : List<ManagementObject>, IDisposable
     {
+        public void Dispose() { }
     }
 
-    internal class ManagementObjectSearcher
+    internal class ManagementObjectSearcher : IDisposable
     {
         private const string UsbDevices = "/sys/bus/usb/devices";
         private readonly string query;
@@ -45,6 +46,8 @@ namespace System.Management
             }
             return collection;
         }
+
+        public void Dispose() { }
 
         private static string Attribute(string device, string name)
         {
