@@ -307,8 +307,6 @@ namespace CYRAREL
 
             foreach (HidSharp.HidDevice dev in foundDevices)
             {
-                int rep= dev.GetMaxInputReportLength();
-
                 if (usagepage != 65535)
                 {
                     if ((dev.UsagePage == usagepage) && (dev.Usage == usage))
