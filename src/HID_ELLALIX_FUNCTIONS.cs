@@ -375,7 +375,7 @@ namespace CYRAREL
                     HID_VPID vpid = new HID_VPID();
                     // Blank lines and lines starting with the #VID header are skipped; columns are
                     // hex except maker and the true/false protocol flag.
-                    if (row[0].ToString() != "#VID" && row[0] != "")
+                    if (row[0] != "#VID" && row[0] != "")
                     {
                         vpid.vid = Convert.ToInt32(row[0], 16);
                         vpid.pid = Convert.ToInt32(row[1], 16);
@@ -387,12 +387,12 @@ namespace CYRAREL
                             {
                                 vpid.usagepage = Convert.ToInt32(row[2], 16);
                                 vpid.usage = Convert.ToInt32(row[3], 16);    
-                                vpid.maker = row.Count > 4 ? row[4].ToString() : "N/A";
+                                vpid.maker = row.Count > 4 ? row[4] : "N/A";
                             } else if (row.Count < 7)
                             {
                                 vpid.usagepage = Convert.ToInt32(row[2], 16);
                                 vpid.usage = Convert.ToInt32(row[3], 16);    
-                                vpid.maker = row[4].ToString();
+                                vpid.maker = row[4];
                                 vpid.newProcotol = Convert.ToBoolean(row[5]);
                             }
                         } else
@@ -488,7 +488,7 @@ namespace CYRAREL
             {
                 foreach (var usbCtrlDev in collection)
                 {
-                    string s = (usbCtrlDev as ManagementObject)["Dependent"] as string;
+                    string s = usbCtrlDev["Dependent"] as string;
                     string[] d = s.Split(new char[] { '=' });
                     // The character class also accepts '|', and matching is case-sensitive, so
                     // lowercase hex IDs are not found.
@@ -522,7 +522,7 @@ namespace CYRAREL
             {
                 foreach (var usbDev in collection)
                 {
-                    string s = (usbDev as ManagementObject)["DeviceID"] as string;
+                    string s = usbDev["DeviceID"] as string;
                     Match m = Regex.Match(s, @"VID_[0-9|A-F]{4}&PID_[0-9|A-F]{4}");
                     if (m.Success)
                     {
