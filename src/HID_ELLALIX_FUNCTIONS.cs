@@ -420,7 +420,7 @@ namespace CYRAREL
             {
                 byte[] getserialnum = new byte[ELLALIX_SERIAL_MAXSIZE];
                 bytesToread = new byte[GETFEATURE_MAXSIZE];
-                bytesToread[0] = ELLALIX_FEATURE_SERIAL;
+                bytesToread[ELLALIX_REPORTID_INDEX] = ELLALIX_FEATURE_SERIAL;
 
                 // May block indefinitely here until the headset appears.
                 FindTheHids();
@@ -454,7 +454,7 @@ namespace CYRAREL
             {
                 byte[] getserialnum = new byte[ELLALIX_DUT_SERIAL_MAXSIZE];
                 bytesToread = new byte[GETFEATURE_MAXSIZE];
-                bytesToread[0] = ELLALIX_FEATURE_DUT_SN;
+                bytesToread[ELLALIX_REPORTID_INDEX] = ELLALIX_FEATURE_DUT_SN;
 
                 FindTheHids();
 
