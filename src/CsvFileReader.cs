@@ -27,7 +27,7 @@ namespace CYRAREL
                 return false;
 
             int pos = 0;
-            int rows = 0;
+            int columns = 0;
 
             while (pos <= row.LineText.Length)
             {
@@ -78,11 +78,11 @@ namespace CYRAREL
                 }
 
                 // Add field to list
-                if (rows < row.Count)
-                    row[rows] = value;
+                if (columns < row.Count)
+                    row[columns] = value;
                 else
                     row.Add(value);
-                rows++;
+                columns++;
 
                 // Eat up to and including next comma
                 while (pos < row.LineText.Length && row.LineText[pos] != ',')
@@ -93,8 +93,8 @@ namespace CYRAREL
                 pos++;
             }
             // Delete any unused items
-            while (row.Count > rows)
-                row.RemoveAt(rows);
+            while (row.Count > columns)
+                row.RemoveAt(columns);
 
             // Return true if any columns read
             return (row.Count > 0);
