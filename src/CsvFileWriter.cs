@@ -24,7 +24,7 @@ namespace CYRAREL
         public CsvFileWriter(string filename) : base(filename)
         {
         }
-        public CsvFileWriter(string filename,bool enable) : base(filename,enable)
+        public CsvFileWriter(string filename,bool append) : base(filename,append)
         {
         }
 
